@@ -199,7 +199,7 @@ namespace lornelix.Services.UpdateEngine
 						// Everything from Information up goes to the log file.
 						l
 
-							.WriteTo.File(new CompactJsonFormatter(null), Path.Combine(Startup.GetLogsDirectory(), logFilename),
+							.File(new CompactJsonFormatter(null), Path.Combine(Startup.GetLogsDirectory(), logFilename),
 								restrictedToMinimumLevel: Serilog.Events.LogEventLevel.Information,
 								fileSizeLimitBytes: 5 * 1024 * 1024,
 								buffered: true,

@@ -354,11 +354,6 @@ namespace lornelix.Services.UpdateEngine
 				ChannelServices.RegisterChannel(tcpChannel, false);
 
 				RemotingConfiguration.ApplicationName = lornelix.Services.UpdateEngine.Properties.Settings.Default.ServiceName;
-				RemotingConfiguration.RegisterWellKnownServiceType(
-					typeof(lornelix.UpdateEngine.UpdateEngineController),
-					"UpdateEngineController.rem",
-					WellKnownObjectMode.Singleton);
-
 				//create controller (to call in Start)
 				_UpdateEngine = new lornelix.UpdateEngine.UpdateEngineController();
 				Logger.Information("UpdateEngineController Created");
