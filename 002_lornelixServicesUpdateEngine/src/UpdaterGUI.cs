@@ -10,6 +10,7 @@ using lornelix.UpdateEngine.DataService;
 using Serilog;
 using System.Text;
 using System.ComponentModel;
+using System.Linq;
 
 namespace lornelix.Services.UpdateEngine
 {
@@ -160,11 +161,9 @@ namespace lornelix.Services.UpdateEngine
         /// </summary>
         private TimeSpan GetStatusCheckSleepInterval(int errorCount)
         {
-            // Raises the base interval in milliseconds to the power (errorCount + 1), so the
-            // growth is not linear. With no errors the result is 2000 ms. With one error it is
-            // 2000^2 = 4,000,000 ms, which already exceeds the 300,000 ms cap, so every error
-            // count from 1 upward returns the five-minute maximum.
-            var t = Math.Pow(_statusCheckInterval.TotalMilliseconds, errorCount + 1);
+            // Doubles the base interval for each error: 2 s, 4 s, 8 s and so on, up to the
+            // five-minute cap.
+            var t = _statusCheckInterval.TotalMilliseconds * Math.Pow(2, errorCount);
             // The cap also absorbs the case where Math.Pow returns Infinity for a large error
             // count. TimeSpan.FromMilliseconds is therefore never reached with an out-of-range
             // value.
@@ -533,7 +532,7 @@ namespace lornelix.Services.UpdateEngine
 
         private void UpdaterGUI_Load(object sender, System.EventArgs e)
         {
-            this.Text = Application.ProductName + @" by " + this.CompanyName + @" - " + Properties.Settings.Default.Url;
+            this.Text = Application.ProductName + @" by " + Application.CompanyName + @" - " + Properties.Settings.Default.Url;
         }
 
 
@@ -1234,12 +1233,13 @@ namespace lornelix.Services.UpdateEngine
         {
             try
             {
-                // Returns silently when no licence is loaded, which is always the case in service
-                // mode. The catch handles failures while building the form.
+                // No licence is loaded before File > Application > Start, and never in service
+                // mode. The catch then tells the user so, as it does for failures while building
+                // the form.
                 var licence = LicenceRunner?.LicenceManager?.Licence;
                 if (licence == null)
                 {
-                    return;
+                    throw new InvalidOperationException("No licence is loaded.");
                 }
 
                 var licenceForm = new LicenseForm(System.Windows.Forms.Application.ProductName, licence.Product, licence.ProgramVersion, licence.RegisteredTo, licence.ExpiryDate.ToLongDateString(), licence.LicenceName);
@@ -1309,10 +1309,10 @@ namespace lornelix.Services.UpdateEngine
             form.Display();
             if (form.IsRestartRequested)
             {
-                // Relaunches the entry executable and then closes this window. GetCommandLineArgs
-                // includes the program path as its first element, so the path is passed again as
-                // an argument.
-                System.Diagnostics.Process.Start(Assembly.GetEntryAssembly().Location, string.Join(" ", Environment.GetCommandLineArgs()));
+                // Relaunches the entry executable with the arguments this one was started with, and
+                // then closes this window. GetCommandLineArgs includes the program path as its first
+                // element, so that element is skipped.
+                System.Diagnostics.Process.Start(Assembly.GetEntryAssembly().Location, string.Join(" ", Environment.GetCommandLineArgs().Skip(1)));
                 Close();
             }
         }
