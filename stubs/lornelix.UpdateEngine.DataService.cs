@@ -76,7 +76,7 @@ namespace lornelix.UpdateEngine.DataService
 			// The licence is valid by now, so the data sources are tested as they load.
 			DataAccessManager.SuppressSetupDuringLoad = false;
 			DataAccessManager.LoadSettings(
-				new FileInfo(Path.Combine(Path.GetDirectoryName(typeof(DataServiceUpdater).Assembly.Location), "DataAccessManager.config.xml")),
+				new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataAccessManager.config.xml")),
 				new FileInfo(Path.Combine(AssemblyHelpers.GetCommonApplicationDataDirectory(), "DataAccessManagerSettings.xml")),
 				Mode.ReadWrite,
 				_sessionLogger.AddLogFileHeader);
