@@ -155,9 +155,10 @@ namespace lornelix.Services.UpdateEngine.Tests
 				Assert.True((bool)Call(form, "AddDataAccessManagerInterface"));
 				var grid = Get<Panel>(form, "pnlDataAccessManager").Controls[0].Controls.OfType<DataGridView>().Single();
 
-				((DataSource)((IList)grid.DataSource)[0]).ConnectionString = "Data Source=edited.db";
+				var edited = "Data Source=" + Guid.NewGuid();
+				((DataSource)((IList)grid.DataSource)[0]).ConnectionString = edited;
 
-				Assert.Contains("edited.db", File.ReadAllText(settingsFile));
+				Assert.Contains(edited, File.ReadAllText(settingsFile));
 				Assert.True((bool)Call(form, "HasDataAccessManagerSettingsChanged"));
 
 				Call(form, "btnCancel_Click", form, EventArgs.Empty);
