@@ -139,9 +139,11 @@ namespace LorneLix.Net.Http
 				catch (WebException ex) when (ex.Response is HttpWebResponse response)
 				{
 					// Any HTTP answer means the address was reached. A 407 asks for proxy credentials once.
-					response.Dispose();
-					if (retried || response.StatusCode != HttpStatusCode.ProxyAuthenticationRequired)
-						return true;
+					using (response)
+					{
+						if (retried || response.StatusCode != HttpStatusCode.ProxyAuthenticationRequired)
+							return true;
+					}
 					var args = new CredentialsRequiredEventArgs(url);
 					CredentialsRequired?.Invoke(null, args);
 					if (args.Cancel || args.Credentials == null)

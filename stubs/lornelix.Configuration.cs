@@ -33,8 +33,6 @@ namespace lornelix.Configuration
 
 		public static void WriteSetting(string name, string value)
 		{
-			if (ConfigFilePath == null)
-				throw new InvalidOperationException("ConfigFilePath must be set before settings are written.");
 			var document = File.Exists(ConfigFilePath) ? XDocument.Load(ConfigFilePath) : new XDocument(new XElement("settings"));
 			var setting = FindSetting(document, name);
 			if (setting == null)
