@@ -6,7 +6,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceProcess;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LorneLix.Data.DatabaseAccess;
@@ -42,6 +45,18 @@ namespace lornelix.Services.UpdateEngine.Tests
 
 		private static string Texts(Control control) => string.Join("\n", control.Controls.Cast<Control>().Select(c => c.Text));
 
+		/// <summary>
+		/// Program.Main's remoting set-up, in a domain of its own: this process already has the service's channel.
+		/// </summary>
+		private static void SetupGuiRemoting()
+		{
+			typeof(Program).GetField("_logger", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, Serilog.Log.Logger);
+			Call(typeof(Program), "SetupRemoting");
+			var channel = ChannelServices.RegisteredChannels.OfType<TcpChannel>().Single();
+			AppDomain.CurrentDomain.SetData("uris", ((ChannelDataStore)channel.ChannelData).ChannelUris);
+			ChannelServices.UnregisterChannel(channel);
+		}
+
 		[Fact]
 		public void Start_ShowsTitleAndMenus_AndAfterIgnoreOnlyApplicationMode()
 		{
@@ -56,6 +71,17 @@ namespace lornelix.Services.UpdateEngine.Tests
 				Assert.True(Enabled(gui, "menuItem_Application_Start"));
 				Assert.False(Enabled(gui, "menuItem_Application_Stop"));
 				Assert.False(Enabled(gui, "menuItem_Service"));
+			}
+			// The channel that takes the engine's callbacks listens on this machine only.
+			var domain = AppDomain.CreateDomain("GUI", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				domain.DoCallBack(SetupGuiRemoting);
+				Assert.All((string[])domain.GetData("uris"), uri => Assert.StartsWith("tcp://127.0.0.1:", uri));
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
 			}
 		}
 
@@ -135,10 +161,14 @@ namespace lornelix.Services.UpdateEngine.Tests
 					File.WriteAllText(proxyXml, saved);
 				HttpEngine.DeserializeSettings(null);
 			}
-			// Yes to the restart question: with no service, that only refreshes.
+			// Yes to the restart question: with no service, that only refreshes, on the window's own thread.
 			using (var gui = NewGui())
 			{
-				Call(gui, "_Restartservice");
+				Thread changedOn = null;
+				Get<Label>(gui, "statusLabel").TextChanged += (s, e) => changedOn = Thread.CurrentThread;
+				gui.Restartservice();
+				PumpUntil(() => changedOn != null);
+				Assert.Same(Thread.CurrentThread, changedOn);
 				Assert.Equal("Service not detected", Status(gui));
 			}
 		}

@@ -58,6 +58,8 @@ namespace lornelix.Services.UpdateEngine
 			binServerProvider.TypeFilterLevel = TypeFilterLevel.Full;
 			IDictionary props = new Hashtable();
 			props["port"] = 0;
+			// only accept connections from programs on this machine, such as the service's engine callbacks
+			props["rejectRemoteRequests"] = true;
 			ChannelServices.RegisterChannel(new TcpChannel(props, null, binServerProvider), false);
 		}
 	}

@@ -66,7 +66,7 @@ namespace lornelix.Services.UpdateEngine
                 var serviceController = _UpdateServiceController;
                 if (serviceController != null)
                 {
-                    var status = ServiceControllerStatus.Stopped;
+                    var status = _lastCheckedStatus;
                     try
                     {
                         // Try to acquire lock to update status, but don't wait.
@@ -136,9 +136,9 @@ namespace lornelix.Services.UpdateEngine
                         _logger.Warning(ex, "Failed to get service status");
                         _errorCount++;
                     }
-                    // After a caught error, status still holds its initial Stopped value.
-                    // Recording it means a later Running result counts as a change and triggers
-                    // Connect again.
+                    // When the lock was busy or the status read failed, status still holds the
+                    // last recorded value, so a later poll does not see a change that did not
+                    // happen and does not Connect a second time.
                     _lastCheckedStatus = status;
                     SetInterfaceStatus();
                 }
@@ -467,11 +467,12 @@ namespace lornelix.Services.UpdateEngine
             var serviceName = Properties.Settings.Default.ServiceName;
 
             // Retry repeats the whole body, creating a new controller and timer each time. The
-            // timer from the failed attempt stays started and subscribed.
+            // timer from the failed attempt is disposed first, so only one polls.
             while (true)
             {
                 try
                 {
+                    _serviceStatusMonitor?.Dispose();
                     _UpdateServiceController = new ServiceController(serviceName);
                     _serviceStatusMonitor = new System.Timers.Timer(_statusCheckInterval.TotalMilliseconds);
                     _serviceStatusMonitor.AutoReset = false;
@@ -589,6 +590,14 @@ namespace lornelix.Services.UpdateEngine
 
         private void SetInterfaceStatus()
         {
+            // Reached from the service start, stop and restart threads through Referesh. The
+            // controls are only changed on the UI thread, so the call is re-posted there.
+            if (this.InvokeRequired)
+            {
+                this.BeginInvoke(new MethodInvoker(SetInterfaceStatus));
+                return;
+            }
+
             // Application mode takes priority over the service state. The service menu is disabled
             // so the in-process engine and the service are never driven at the same time from this
             // window.
@@ -1144,6 +1153,10 @@ namespace lornelix.Services.UpdateEngine
             catch (Exception ex)
             {
                 (_UpdateEngine as IDisposable)?.Dispose();
+                // The disposed engine is dropped and application mode cleared, so the poller
+                // resumes service checks and the menus offer Start again.
+                _UpdateEngine = null;
+                AsApplication = false;
                 _logger.Error(ex, "Error while doing something related to starting the application.");
                 MessageBox.Show(this, ex.Message, "An error occurred.");
             }
@@ -1212,6 +1225,8 @@ namespace lornelix.Services.UpdateEngine
             catch (Exception ex)
             {
                 _logger.Error(ex, "Error");
+                // Application mode stays set, so Stop can be tried again; the user is told why.
+                DisplayException(ex);
             }
             finally
             {
