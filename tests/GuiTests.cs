@@ -50,7 +50,7 @@ namespace lornelix.Services.UpdateEngine.Tests
 		/// </summary>
 		private static void SetupGuiRemoting()
 		{
-			typeof(Program).GetField("_logger", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, Serilog.Log.Logger);
+			Set(typeof(Program), "_logger", Serilog.Log.Logger);
 			Call(typeof(Program), "SetupRemoting");
 			var channel = ChannelServices.RegisteredChannels.OfType<TcpChannel>().Single();
 			AppDomain.CurrentDomain.SetData("uris", ((ChannelDataStore)channel.ChannelData).ChannelUris);

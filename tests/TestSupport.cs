@@ -79,6 +79,6 @@ namespace lornelix.Services.UpdateEngine.Tests
 		}
 
 		private static FieldInfo Field(object target, string name) =>
-			target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+			(target as Type ?? target.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 	}
 }
