@@ -20,22 +20,22 @@ namespace lornelix.Services.UpdateEngine
         #region fields
         private readonly ApplicationSessionLogger _applicationSessionLogger;
         private System.Windows.Forms.MainMenu mainMenu1;
-        private System.Windows.Forms.MenuItem menuItem1;
+        private System.Windows.Forms.MenuItem menuItem_File;
         private System.Windows.Forms.MenuItem menuItem_Service_Start;
         private System.Windows.Forms.MenuItem menuItem_Service_Stop;
         private bool _connected = false;
         private System.Windows.Forms.TabControl tabControl1;
         private System.Windows.Forms.Panel panel1;
-        private System.Windows.Forms.MenuItem menuItem3;
+        private System.Windows.Forms.MenuItem menuItem_Separator;
         private System.Windows.Forms.MenuItem menuItem_Exit;
-        private System.Windows.Forms.MenuItem menuItem4;
+        private System.Windows.Forms.MenuItem menuItem_Tools;
         private System.Windows.Forms.MenuItem menuItem_InternetSettings;
         private System.Windows.Forms.MenuItem menuItem_Application;
         private System.Windows.Forms.MenuItem menuItem_Application_Start;
         private System.Windows.Forms.MenuItem menuItem_Service;
         private System.Windows.Forms.MenuItem menuItem_Application_Stop;
-        private System.Windows.Forms.MenuItem menuItem2;
-        private System.Windows.Forms.MenuItem menuItem5;
+        private System.Windows.Forms.MenuItem menuItem_LicenseInformation;
+        private System.Windows.Forms.MenuItem menuItem_Help;
         private System.Windows.Forms.MenuItem menuItem6;
         private System.Windows.Forms.Label statusLabel;
         private System.Windows.Forms.MenuItem menuAbout;
@@ -202,20 +202,20 @@ namespace lornelix.Services.UpdateEngine
         {
             this.components = new System.ComponentModel.Container();
             this.mainMenu1 = new System.Windows.Forms.MainMenu(this.components);
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
+            this.menuItem_File = new System.Windows.Forms.MenuItem();
             this.menuItem_Application = new System.Windows.Forms.MenuItem();
             this.menuItem_Application_Start = new System.Windows.Forms.MenuItem();
             this.menuItem_Application_Stop = new System.Windows.Forms.MenuItem();
             this.menuItem_Service = new System.Windows.Forms.MenuItem();
             this.menuItem_Service_Start = new System.Windows.Forms.MenuItem();
             this.menuItem_Service_Stop = new System.Windows.Forms.MenuItem();
-            this.menuItem3 = new System.Windows.Forms.MenuItem();
+            this.menuItem_Separator = new System.Windows.Forms.MenuItem();
             this.menuItem_Exit = new System.Windows.Forms.MenuItem();
-            this.menuItem4 = new System.Windows.Forms.MenuItem();
+            this.menuItem_Tools = new System.Windows.Forms.MenuItem();
             this.menuItem_InternetSettings = new System.Windows.Forms.MenuItem();
             this.menuDatabaseConnectionSettings = new System.Windows.Forms.MenuItem();
-            this.menuItem2 = new System.Windows.Forms.MenuItem();
-            this.menuItem5 = new System.Windows.Forms.MenuItem();
+            this.menuItem_LicenseInformation = new System.Windows.Forms.MenuItem();
+            this.menuItem_Help = new System.Windows.Forms.MenuItem();
             this.menuAbout = new System.Windows.Forms.MenuItem();
             this.menuContactSupport = new System.Windows.Forms.MenuItem();
             this.menuLogs = new System.Windows.Forms.MenuItem();
@@ -230,19 +230,19 @@ namespace lornelix.Services.UpdateEngine
             // mainMenu1
             // 
             this.mainMenu1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-            this.menuItem1,
-            this.menuItem4,
-            this.menuItem5});
+            this.menuItem_File,
+            this.menuItem_Tools,
+            this.menuItem_Help});
             // 
-            // menuItem1
+            // menuItem_File
             // 
-            this.menuItem1.Index = 0;
-            this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+            this.menuItem_File.Index = 0;
+            this.menuItem_File.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this.menuItem_Application,
             this.menuItem_Service,
-            this.menuItem3,
+            this.menuItem_Separator,
             this.menuItem_Exit});
-            this.menuItem1.Text = "File";
+            this.menuItem_File.Text = "File";
             // 
             // menuItem_Application
             // 
@@ -284,10 +284,10 @@ namespace lornelix.Services.UpdateEngine
             this.menuItem_Service_Stop.Text = "Stop";
             this.menuItem_Service_Stop.Click += new System.EventHandler(this.menuItem_Service_Stop_Click);
             // 
-            // menuItem3
+            // menuItem_Separator
             // 
-            this.menuItem3.Index = 2;
-            this.menuItem3.Text = "-";
+            this.menuItem_Separator.Index = 2;
+            this.menuItem_Separator.Text = "-";
             // 
             // menuItem_Exit
             // 
@@ -295,14 +295,14 @@ namespace lornelix.Services.UpdateEngine
             this.menuItem_Exit.Text = "Exit";
             this.menuItem_Exit.Click += new System.EventHandler(this.menuItem_Exit_Click);
             // 
-            // menuItem4
+            // menuItem_Tools
             // 
-            this.menuItem4.Index = 1;
-            this.menuItem4.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+            this.menuItem_Tools.Index = 1;
+            this.menuItem_Tools.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this.menuItem_InternetSettings,
             this.menuDatabaseConnectionSettings,
-            this.menuItem2});
-            this.menuItem4.Text = "Tools";
+            this.menuItem_LicenseInformation});
+            this.menuItem_Tools.Text = "Tools";
             // 
             // menuItem_InternetSettings
             // 
@@ -316,21 +316,21 @@ namespace lornelix.Services.UpdateEngine
             this.menuDatabaseConnectionSettings.Text = "Database Connection Settings";
             this.menuDatabaseConnectionSettings.Click += new System.EventHandler(this.menuDatabaseConnectionSettings_Click);
             // 
-            // menuItem2
+            // menuItem_LicenseInformation
             // 
-            this.menuItem2.Index = 2;
-            this.menuItem2.Text = "License Information";
-            this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+            this.menuItem_LicenseInformation.Index = 2;
+            this.menuItem_LicenseInformation.Text = "License Information";
+            this.menuItem_LicenseInformation.Click += new System.EventHandler(this.menuItem_LicenseInformation_Click);
             // 
-            // menuItem5
+            // menuItem_Help
             // 
-            this.menuItem5.Index = 2;
-            this.menuItem5.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+            this.menuItem_Help.Index = 2;
+            this.menuItem_Help.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
             this.menuAbout,
             this.menuContactSupport,
             this.menuLogs,
             this.menuDocumentation});
-            this.menuItem5.Text = "Help";
+            this.menuItem_Help.Text = "Help";
             // 
             // menuAbout
             // 
@@ -1244,7 +1244,7 @@ namespace lornelix.Services.UpdateEngine
             stopApplication();
         }
 
-        private void menuItem2_Click(object sender, System.EventArgs e)
+        private void menuItem_LicenseInformation_Click(object sender, System.EventArgs e)
         {
             try
             {
