@@ -59,8 +59,6 @@ namespace lornelix.Services.UpdateEngine
         /// </summary>
         public void CheckStatus()
         {
-            TimeSpan timeSpan;
-
             try
             {
                 var serviceController = _UpdateServiceController;
@@ -151,8 +149,7 @@ namespace lornelix.Services.UpdateEngine
 
             // Every path except the AsApplication return ends here. The timer has AutoReset off,
             // so each check must re-arm it, or polling stops.
-            timeSpan = GetStatusCheckSleepInterval(_errorCount);
-            _serviceStatusMonitor.Interval = timeSpan.TotalMilliseconds;
+            _serviceStatusMonitor.Interval = GetStatusCheckSleepInterval(_errorCount).TotalMilliseconds;
             _serviceStatusMonitor.Start();
         }
 
@@ -1152,7 +1149,7 @@ namespace lornelix.Services.UpdateEngine
             }
             catch (Exception ex)
             {
-                (_UpdateEngine as IDisposable)?.Dispose();
+                _UpdateEngine?.Dispose();
                 // The disposed engine is dropped and application mode cleared, so the poller
                 // resumes service checks and the menus offer Start again.
                 _UpdateEngine = null;
@@ -1343,7 +1340,7 @@ namespace lornelix.Services.UpdateEngine
             if (licence == null)
                 return $"mailto:support@updater.example?subject={Application.ProductName} Support Request - Version {Application.ProductVersion}&body=Please provide more details about the problem you are experiencing, and your contact details.";
             else
-                return $@"mailto:{"support@updater.example"}?subject={licence.ProgramName} Support Request from Licence ID {licence.LicenceId} - Version {licence.ProgramVersion}&body=Please provide more details about the problem you are experiencing, and your contact details.";
+                return $"mailto:support@updater.example?subject={licence.ProgramName} Support Request from Licence ID {licence.LicenceId} - Version {licence.ProgramVersion}&body=Please provide more details about the problem you are experiencing, and your contact details.";
         }
 
         private static void LogAndNotify(Exception exception, string message)
