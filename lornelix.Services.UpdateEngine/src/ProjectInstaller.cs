@@ -63,7 +63,7 @@ namespace lornelix.Services.UpdateEngine
             this.serviceInstaller.DisplayName = "ez2updateAustraliaService";
             this.serviceInstaller.ServiceName = "ez2updateAustraliaService";
             this.serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-            this.serviceInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller1_AfterInstall);
+            this.serviceInstaller.AfterInstall += new System.Configuration.Install.InstallEventHandler(this.serviceInstaller_AfterInstall);
             // 
             // ProjectInstaller
             // 
@@ -76,7 +76,7 @@ namespace lornelix.Services.UpdateEngine
 
         #endregion
 
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void serviceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
             // Allow the service to interact with the desktop
             ConnectionOptions co = new ConnectionOptions();
@@ -86,7 +86,7 @@ namespace lornelix.Services.UpdateEngine
             ManagementObject Service = new ManagementObject(@"Win32_Service.Name='" + this.serviceInstaller.ServiceName + "'");
             ManagementBaseObject inParam = Service.GetMethodParameters("Change");
             inParam["DesktopInteract"] = true;
-            ManagementBaseObject outParam = Service.InvokeMethod("Change", inParam, null);
+            Service.InvokeMethod("Change", inParam, null);
         }
     }
 }

@@ -87,8 +87,7 @@ namespace lornelix.Services.UpdateEngine
 		/// <returns>The licence service and configuration service URLs.</returns>
 		private static IEnumerable<string> GetTestURLsForez2Update()
 		{
-			var result = new List<string> { LicenceManager.LicenceServiceUrl, ConfigurationManager.ConfigurationServiceUrl };
-			return result;
+			return new List<string> { LicenceManager.LicenceServiceUrl, ConfigurationManager.ConfigurationServiceUrl };
 		}
 
 		/// <summary>
@@ -163,7 +162,7 @@ namespace lornelix.Services.UpdateEngine
 					SelfLog.Enable(TextWriter.Synchronized(sw));
 					return;
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
 					// throw away, lets try another file name
 				}

@@ -392,16 +392,15 @@ namespace lornelix.Services.UpdateEngine
 		internal void StartServiceConsole()
 		{
 			AllocConsole();
-			UpdaterService service = this;
 
 			Console.WriteLine("Running Windows Service in Debug Console");
 			Console.WriteLine("Press ENTER to simulate start of service (OnStart)");
 			Console.ReadLine();
 
-			service.OnStart(Environment.GetCommandLineArgs());
+			OnStart(Environment.GetCommandLineArgs());
 			Console.WriteLine("Starting Service.....");
 			Console.WriteLine();
-            service.startupTask.ContinueWith(task =>
+            startupTask.ContinueWith(task =>
             {
                 Console.WriteLine("Service started. Press Enter to stop.");
                 Console.WriteLine();
@@ -409,7 +408,7 @@ namespace lornelix.Services.UpdateEngine
             Console.ReadLine();
 
 			Console.WriteLine("Stopping Service.....");
-			service.OnStop();
+			OnStop();
 			Thread.Sleep(500);
 
 			Console.WriteLine("Bye!");
